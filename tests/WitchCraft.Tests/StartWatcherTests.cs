@@ -19,11 +19,11 @@ public class StartWatcherTests
         firstExit.SetResult(0);
         plumbing.Start(StartChainTests.Fact(3, 2, "AOgame.exe", 2), GameWindow);
         await watcher.GameRunning.WaitAsync(TimeSpan.FromSeconds(10));
+        await Until(() => plumbing.Did("front 11"));
         plumbing.Exit(3, 5);
 
         Assert.Equal(5, await watcher.Exited.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.False(await watcher.ShownAgain);
-        Assert.True(plumbing.Did("front 11"));
         Assert.True(plumbing.Did("show 10"));
     }
 
