@@ -5,6 +5,8 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using TelveVan.Services;
+using TelveVan.ViewModels;
 using TelveVan.Views;
 
 namespace TelveVan;
@@ -17,7 +19,10 @@ public sealed class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = new MainWindow();
+            desktop.MainWindow = new MainWindow
+            {
+                DataContext = new MainWindowViewModel(LauncherSettings.Load(LauncherSettings.DefaultPath))
+            };
         }
 
         base.OnFrameworkInitializationCompleted();
