@@ -7,6 +7,7 @@
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TelveVan.Models;
 using TelveVan.Services;
 
 namespace TelveVan.ViewModels;
@@ -44,9 +45,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ["FontsNeedWindows"] = ["تثبيت الخطوط متاح على ويندوز فقط", "Installing the fonts needs Windows",
             "Установка шрифтов доступна только в Windows"],
         ["Failed"] = ["حدث خطأ", "Something went wrong", "Произошла ошибка"],
+        ["NoManifest"] = ["لم يُضبط عنوان التحديثات (ManifestUrl)", "No update address is set (ManifestUrl)",
+            "Адрес обновлений не задан (ManifestUrl)"],
+        ["Checking"] = ["جارٍ التحقق من التحديثات…", "Checking for updates…", "Проверка обновлений…"],
+        ["UpToDate"] = ["اللعبة محدّثة (الإصدار {0})", "The game is up to date (version {0})", "Игра обновлена (версия {0})"],
+        ["Updated"] = ["تم تحديث {0} من الملفات", "{0} file(s) updated", "Обновлено файлов: {0}"],
+        ["Repaired"] = ["تم إصلاح {0} من الملفات", "{0} file(s) repaired", "Восстановлено файлов: {0}"],
+        ["LauncherUpdated"] = ["تم تحديث المشغّل، ويُستخدم عند إعادة تشغيله", "The launcher is updated; a restart uses it",
+            "Лаунчер обновлён; новая версия запустится после перезапуска"],
+        ["LauncherUpToDate"] = ["المشغّل محدّث", "The launcher is up to date", "Лаунчер не требует обновления"],
+        ["UpdateFailed"] = ["فشل التحديث", "The update failed", "Обновление не удалось"],
+        ["Progress"] = ["{0} — {1}/ث — متبقٍ {2}", "{0} — {1}/s — {2} left", "{0} — {1}/с — осталось {2}"],
     };
 
     private readonly LauncherSettings _settings;
+    private readonly GameUpdater _updater = new();
     private string? _status;
     private object? _statusArgument;
 
@@ -74,8 +87,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _detailLine = "";
 
     [ObservableProperty]
+    private double _progress;
+
+    [ObservableProperty]
+    private string _progressText = "";
+
+    [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SelectLanguageCommand), nameof(ToggleLanguageCommand), nameof(LaunchCommand),
-        nameof(InstallFontCommand))]
+        nameof(InstallFontCommand), nameof(CheckUpdateCommand), nameof(RepairCommand), nameof(UpdateLauncherCommand))]
     private bool _isBusy;
 
     public bool IsArabic => SelectedLanguage == Arabic;
@@ -174,17 +193,63 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     });
 
+    [RelayCommand(CanExecute = nameof(CanRun))]
+    private Task CheckUpdate() => UpdateGameAsync(repair: false);
+
+    [RelayCommand(CanExecute = nameof(CanRun))]
+    private Task Repair() => UpdateGameAsync(repair: true);
+
+    [RelayCommand(CanExecute = nameof(CanRun))]
+    private Task UpdateLauncher() => UpdateAsync(async manifest =>
+    {
+        var updated = await _updater.UpdateLauncherAsync(manifest, AppContext.BaseDirectory, LauncherVersion,
+            ReportProgress(), CancellationToken.None);
+        Status(updated ? "LauncherUpdated" : "LauncherUpToDate");
+    });
+
+    private Task UpdateGameAsync(bool repair) => UpdateAsync(async manifest =>
+    {
+        var count = await _updater.UpdateGameAsync(manifest, _settings.ClientDirectory, repair, ReportProgress(),
+            CancellationToken.None);
+        Status(count == 0 ? "UpToDate" : repair ? "Repaired" : "Updated", count == 0 ? manifest.Version : count);
+    });
+
+    /// <summary>Loads the manifest from the settings and hands it to one update job.</summary>
+    private Task UpdateAsync(Func<UpdateManifest, Task> job) => RunAsync(async () =>
+    {
+        if (string.IsNullOrWhiteSpace(_settings.ManifestUrl))
+        {
+            Status("NoManifest");
+            return;
+        }
+
+        Progress = 0;
+        ProgressText = "";
+        Status("Checking");
+        await job(await _updater.LoadManifestAsync(_settings.ManifestUrl, CancellationToken.None));
+    }, failure: "UpdateFailed");
+
+    /// <summary>Created on the UI thread, so every report arrives there.</summary>
+    private Progress<UpdateProgress> ReportProgress() => new(report =>
+    {
+        Progress = report.Percent;
+        ProgressText = $"{report.Percent:0}%";
+        var left = report.EstimatedRemaining ?? TimeSpan.Zero;
+        DetailLine = string.Format(Text("Progress"), report.CurrentFile, SizeOf(report.BytesPerSecond),
+            $"{(int)left.TotalMinutes}:{left.Seconds:00}");
+    });
+
     /// <summary>Runs one command under the shared busy state; a failure ends in its status.</summary>
-    private async Task RunAsync(Func<Task> work)
+    private async Task RunAsync(Func<Task> work, string failure = "Failed")
     {
         IsBusy = true;
         try
         {
             await work();
         }
-        catch (Exception failure)
+        catch (Exception error)
         {
-            Status("Failed", detail: failure.Message);
+            Status(failure, detail: error.Message);
         }
         finally
         {
@@ -207,6 +272,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(StatusLine));
         OnPropertyChanged(nameof(StatusFlowDirection));
     }
+
+    private static string SizeOf(double bytes) =>
+        bytes >= 1 << 20 ? $"{bytes / (1 << 20):0.0} MB" : $"{bytes / 1024:0} KB";
 
     private string Text(string key) => Texts[key][Array.IndexOf(Languages, SelectedLanguage)];
 
