@@ -44,7 +44,8 @@ public class GameUpdaterTests
 
         await model.CheckUpdateCommand.ExecuteAsync(null);
 
-        Assert.Equal(("1 file(s) updated", 100d), (model.StatusLine, model.Progress));
+        Assert.Equal("1 file(s) updated", model.StatusLine);
+        await StartWatcherTests.Until(() => model.Progress == 100);
         Assert.Equal(Fresh, File.ReadAllBytes(Path.Combine(client, "bin", "a.dll")));
         Assert.False(File.Exists(Path.Combine(client, "old.txt")));
         Assert.Equal([$"{server.First}manifest.json=", $"{server.Second}game/bin/a.dll={InstallId.Current}"], server.Requests);
