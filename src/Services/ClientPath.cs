@@ -19,7 +19,7 @@ internal static class ClientPath
             throw new InvalidOperationException("Manifest path is empty.");
         }
 
-        if (path.IndexOfAny(Separators) == 0 || path.Length > 1 && path[1] == ':' || Path.IsPathRooted(path))
+        if (path.IndexOfAny(Separators) == 0 || path.Length > 1 && path[1] == ':')
         {
             throw new InvalidOperationException("Manifest path must be relative: " + path);
         }
@@ -48,7 +48,6 @@ internal static class ClientPath
     public static string Resolve(string root, string path)
     {
         ValidateRelativePath(path);
-        return Path.GetFullPath(Path.Combine(
-            [root, .. path.Split(Separators, StringSplitOptions.RemoveEmptyEntries)]));
+        return Path.GetFullPath(Path.Combine([root, .. UpdateManifestValidator.Normalize(path).Split('/')]));
     }
 }
