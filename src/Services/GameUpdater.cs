@@ -129,7 +129,7 @@ internal sealed class GameUpdater
             }
         }
 
-        if (written != size || !Convert.ToHexString(hash.GetHashAndReset()).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+        if (written != size || !SameHash(hash.GetHashAndReset(), sha256))
         {
             File.Delete(side);
             throw new InvalidOperationException("The downloaded file does not match the manifest: " + path);
@@ -141,9 +141,11 @@ internal sealed class GameUpdater
     private static async Task<bool> HashMatchesAsync(string path, string sha256, CancellationToken cancellationToken)
     {
         await using var stream = File.OpenRead(path);
-        var hash = await SHA256.HashDataAsync(stream, cancellationToken);
-        return Convert.ToHexString(hash).Equals(sha256, StringComparison.OrdinalIgnoreCase);
+        return SameHash(await SHA256.HashDataAsync(stream, cancellationToken), sha256);
     }
+
+    private static bool SameHash(byte[] hash, string sha256) =>
+        Convert.ToHexString(hash).Equals(sha256, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// The file's address under the base URL, its segments escaped; a base without a trailing
