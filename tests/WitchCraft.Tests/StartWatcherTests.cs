@@ -48,6 +48,20 @@ public class StartWatcherTests
         Assert.Equal(4, await watcher.Exited.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
+    [Fact]
+    public async Task AWatchEndedWhileTheFirstProcessRunsAnswersWithThatProcesssOwnExit()
+    {
+        var firstExit = new TaskCompletionSource<int>();
+        var watcher = Watch(new ScriptedPlumbing(), StartChainTests.Chain(), firstExit.Task);
+
+        watcher.Stop();
+        Assert.False(await watcher.ShownAgain.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(watcher.Exited.IsCompleted);
+        firstExit.SetResult(6);
+
+        Assert.Equal(6, await watcher.Exited.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
     private static StartWatcher Watch(ScriptedPlumbing plumbing, StartChain chain, Task<int> firstExit)
     {
         var watcher = new StartWatcher(plumbing, chain, firstExit, _ => { }, TimeSpan.FromMilliseconds(20));
