@@ -2,13 +2,6 @@
  * Defines two immutable records whose value equality lets identical process or window snapshots
  * compare equal.
  */
-using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Platform;
-
 namespace TelveVan.Services;
 
 internal sealed record ProcessFact(int Id, int ParentId, string Path, DateTime StartedUtc);
