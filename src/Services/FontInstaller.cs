@@ -120,7 +120,7 @@ public sealed class FontInstaller
         }
         finally
         {
-            fontsKey?.Dispose();
+            fontsKey.Dispose();
         }
     }
 

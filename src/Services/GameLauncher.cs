@@ -91,7 +91,7 @@ public sealed class GameLauncher
             Path.GetFullPath(binDirectory),
             new ProcessFact(
                 process.Id,
-                System.Environment.ProcessId,
+                Environment.ProcessId,
                 Path.Combine(Path.GetFullPath(binDirectory), "AOgame.exe"),
                 beforeStart),
             play,
@@ -117,8 +117,8 @@ public sealed class GameLauncher
         }
     }
 
-    // Safe-instrumentation rule: file paths and the server session token in the game's arguments
-    // must never be copied into the launcher log. Counts are enough.
+    // File paths and the server session token in the game's arguments must never be copied into
+    // the launcher log. Counts are enough.
     internal static string DescribeArguments(string arguments)
     {
         // Splits on single spaces only. Example: `-a "b c"` yields 3 pieces (`-a`, `"b`, `c"`) and
