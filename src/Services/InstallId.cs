@@ -6,6 +6,7 @@
  * delegate for the value. An origin must be passed to Allow before requests to it go out;
  * otherwise they are sent without the header.
  */
+using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
@@ -176,8 +177,8 @@ internal sealed class InstallIdHandler(Func<string> installId, DownloadHosts hos
     // re-evaluates the allowlist on whatever this returns.
     private static Uri? RedirectTarget(HttpRequestMessage request, HttpResponseMessage response)
     {
-        var status = (int)response.StatusCode;
-        var redirect = status is 301 or 302 or 303 or 307 or 308;
+        var redirect = response.StatusCode is HttpStatusCode.MovedPermanently or HttpStatusCode.Found
+            or HttpStatusCode.SeeOther or HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect;
         var location = response.Headers.Location;
         var from = request.RequestUri;
         if (!redirect || location is null || from is null
